@@ -34,6 +34,7 @@ namespace Obrabex.Sdx.EsiLibrary
             // object owns that result and disposes it.
             _key = key.Copy().Protect();
             Restrictions = restrictions;
+            IsPersistent = persist;
         }
 
         /// <summary>

@@ -142,7 +142,10 @@ namespace Obrabex.Sdx.EsiLibrary
                 ConnectionType = ConnectionType.Offline;
                 throw;
             }
-            _syncInProgress = false;
+            finally
+            {
+                _syncInProgress = false;
+            }
             return result;
         }
 

@@ -78,13 +78,17 @@ namespace Obrabex.Sdx.EsiLibrary
 
             var path = Path.Combine(CacheFolder, attribute.Name + ".xml");
             var serializer = new XmlSerializer(typeof(T));
-            var item = new T();
+            T item;
             if (File.Exists(path))
             {
                 using (var stream = File.OpenRead(path))
                 {
                     item = (T)serializer.Deserialize(stream);
                 }
+            }
+            else
+            {
+                item = new T();
             }
             var notifier = item as INotifyChanged;
             if (notifier != null)

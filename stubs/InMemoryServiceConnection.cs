@@ -64,7 +64,7 @@ namespace Obrabex.Sdx.ClientServer.CSLib
         public byte[] UserSettings
         {
             get { return _userSettings; }
-            set { SaveUserSettings(value); }
+            set { StoreUserSettings(value); }
         }
 
         public SynchronisationUpdate Synchronize(SynchronisationVersion version, string[] activePolicyIds)
@@ -94,11 +94,7 @@ namespace Obrabex.Sdx.ClientServer.CSLib
         public int SaveUserSettings(byte[] userSettings)
         {
             Reach();
-            lock (_gate)
-            {
-                _userSettings = userSettings;
-                return ++_settingsVersion;
-            }
+            return StoreUserSettings(userSettings);
         }
 
         public string Ping()
@@ -253,6 +249,15 @@ namespace Obrabex.Sdx.ClientServer.CSLib
             Restriction[] restrictions;
             Restrictions.TryGetValue(mid.MediaGuid, out restrictions);
             return new MediaAccessInfo { Key = package.Key.Copy(), Status = package.Info.Status, RestrictionList = restrictions, CacheUntilUtc = CacheUntilUtc };
+        }
+
+        private int StoreUserSettings(byte[] userSettings)
+        {
+            lock (_gate)
+            {
+                _userSettings = userSettings;
+                return ++_settingsVersion;
+            }
         }
 
         private Package Find(MediaId mid)

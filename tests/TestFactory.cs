@@ -4,7 +4,6 @@ using System.Linq;
 using Obrabex.Common.Crypto;
 using Obrabex.Sdx.ClientServer.CSLib;
 using Obrabex.Sdx.ClientServer.CSLib.cp.v1;
-using Obrabex.Sdx.EsiLibrary;
 using Xunit;
 
 namespace Obrabex.Sdx.EsiLibrary.Tests

@@ -151,8 +151,9 @@ namespace Obrabex.Sdx.EsiLibrary
 
         /// <summary>
         /// Runs on the timer thread. Sends the address book and upload servers as one settings
-        /// blob. The dirty flag clears only after the server accepts the blob, so a failed upload
-        /// is tried again on a later tick once the session is back online.
+        /// blob. The dirty flag clears before the blob is built, so a change made during the upload
+        /// marks it again, and an upload that cannot connect sets it back, so it is tried again on
+        /// a later tick once the session is back online.
         /// </summary>
         private void UploadSettings()
         {
@@ -167,11 +168,12 @@ namespace Obrabex.Sdx.EsiLibrary
                 };
                 try
                 {
-                    Version.SettingsVersion = ConnectionFactory.GetConnection().SaveUserSettings(userSettings.Serialize());
                     _userSettingsDirty = false;
+                    Version.SettingsVersion = ConnectionFactory.GetConnection().SaveUserSettings(userSettings.Serialize());
                 }
                 catch (WebException)
                 {
+                    _userSettingsDirty = true;
                     System.Diagnostics.Trace.WriteLine("UserSession::SyncWithServer] Failed to connect to remote server");
                     ConnectionType = ConnectionType.Offline;
                 }
@@ -384,11 +386,13 @@ namespace Obrabex.Sdx.EsiLibrary
 
         /// <summary>
         /// Edits made while Synchronise runs come from the server and must not be sent back.
-        /// Outside a sync, any change marks the settings for upload.
+        /// Outside a sync, any change marks the settings for upload; a sync leaves a mark already
+        /// made in place.
         /// </summary>
         private void OnSettingsChanged(object sender, EventArgs e)
         {
-            _userSettingsDirty = (!_syncInProgress);
+            if (!_syncInProgress)
+                _userSettingsDirty = true;
         }
 
         private void OnSyncTimerElapsed(Object sender, ElapsedEventArgs e)
@@ -397,12 +401,18 @@ namespace Obrabex.Sdx.EsiLibrary
             int acquired = Interlocked.CompareExchange(ref _syncTimerSpinLock, 1, 0);
             if (acquired == 0)
             {
-                if (ConnectionType == ConnectionType.Online)
+                try
                 {
-                    UploadSettings();
+                    if (ConnectionType == ConnectionType.Online)
+                    {
+                        UploadSettings();
+                    }
                 }
-                //Release the lock
-                _syncTimerSpinLock = 0;
+                finally
+                {
+                    //Release the lock
+                    _syncTimerSpinLock = 0;
+                }
             }
         }
 

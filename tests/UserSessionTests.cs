@@ -72,8 +72,10 @@ namespace Obrabex.Sdx.EsiLibrary.Tests
         }
 
         [Fact]
-        public void SettingsUpload_SendsAChangeMadeAfterAFailedSync()
+        public void SettingsUpload_SendsAChangeMadeAfterAFailedSyncThatTheNextSyncFindsWaiting()
         {
+            var serverSettings = Encoding.UTF8.GetBytes(ServerSettings);
+            Server.UserSettings = serverSettings;
             Server.Unreachable = true;
             Assert.Throws<WebException>(() => Session.Synchronise());
             Session.AddressBook.Add("offline@example.org");
@@ -81,8 +83,21 @@ namespace Obrabex.Sdx.EsiLibrary.Tests
 
             Session.Synchronise();
 
-            WaitFor(() => Server.UserSettings != null);
+            WaitFor(() => Server.UserSettings != serverSettings);
             Assert.Contains("offline@example.org", Encoding.UTF8.GetString(Server.UserSettings));
+        }
+
+        [Fact]
+        public void SettingsUpload_GoesOnAfterAnUploadMadeBeforeTheFirstSync()
+        {
+            Session.CheckConnectionState();
+            Session.AddressBook.Add("first@example.org");
+            WaitFor(() => Server.UserSettings != null);
+
+            Session.Synchronise();
+            Session.AddressBook.Add("second@example.org");
+
+            WaitFor(() => Encoding.UTF8.GetString(Server.UserSettings).Contains("second@example.org"));
         }
 
         [Fact]

@@ -731,7 +731,7 @@ namespace Obrabex.Sdx.EsiLibrary
             System.Diagnostics.Trace.WriteLine("[UserSesssion::AccessPackage] " + request.MediaId);
 
             MediaAccessInfo result;
-            var hash = new KeyIdentifier(type, request.MediaId.MediaGuid);
+            var keyId = new KeyIdentifier(type, request.MediaId.MediaGuid);
 
             if (ConnectionType == ConnectionType.Online || ConnectionType == ConnectionType.Offline)
             {
@@ -742,7 +742,7 @@ namespace Obrabex.Sdx.EsiLibrary
                     if (checkTempCache)
                     {
                         System.Diagnostics.Trace.WriteLine("[UserSesssion::AccessPackage] Checking temporary key cache");
-                        var tempCachedKey = _tempKeyCache.GetKey(hash);
+                        var tempCachedKey = _tempKeyCache.GetKey(keyId);
                         if (tempCachedKey != null)
                         {
                             System.Diagnostics.Trace.WriteLine("[UserSesssion::AccessPackage] returning key from temporary key cache");
@@ -767,7 +767,7 @@ namespace Obrabex.Sdx.EsiLibrary
                     }
 
                     // Cache temporary key
-                    _tempKeyCache.CacheKey(hash, result.Key, result.RestrictionList);
+                    _tempKeyCache.CacheKey(keyId, result.Key, result.RestrictionList);
 
                     // Cache permanent key
                     if (result.CacheUntilUtc != null)
@@ -775,11 +775,11 @@ namespace Obrabex.Sdx.EsiLibrary
                         // Persisted only when the server gives an expiry. Otherwise any earlier
                         // persisted copy is dropped, so it cannot be served by the fallbacks
                         // below.
-                        Keys.CacheKey(hash, result.Key, new KeyRestrictions(result.CacheUntilUtc.Value), result.RestrictionList);
+                        Keys.CacheKey(keyId, result.Key, new KeyRestrictions(result.CacheUntilUtc.Value), result.RestrictionList);
                     }
                     else
                     {
-                        Keys.RemoveKey(hash);
+                        Keys.RemoveKey(keyId);
                     }
                 }
                 catch (WebException)
@@ -788,7 +788,7 @@ namespace Obrabex.Sdx.EsiLibrary
                     // stored alongside the cached copy.
                     System.Diagnostics.Trace.WriteLine("[UserSession::AccessPackage] Failed to connect to server");
                     // Fall back to persisted cache if we have a copy
-                    var ck = Keys.GetKey(hash);
+                    var ck = Keys.GetKey(keyId);
                     if (ck != null)
                     {
                         return new MediaAccessInfo
@@ -806,7 +806,7 @@ namespace Obrabex.Sdx.EsiLibrary
                     //If there is a cache check for "UnknownMedia" excpetion and if we have a copy use it.
                     if (cpe.CPFaultCode == CPFaultCode.InvalidParameter && cpe.CPFaultSubCode == CPFaultSubCode.UnknownMedia)
                     {
-                        var ck = Keys.GetKey(hash);
+                        var ck = Keys.GetKey(keyId);
                         if (ck != null)
                         {
                             return new MediaAccessInfo
@@ -822,7 +822,7 @@ namespace Obrabex.Sdx.EsiLibrary
                     {
                         // For a disabled package, the persisted key is removed before the fault is
                         // rethrown, so a later fallback cannot return it.
-                        Keys.RemoveKey(hash);
+                        Keys.RemoveKey(keyId);
                     }
                     throw;
                 }
